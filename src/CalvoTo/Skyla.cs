@@ -6,7 +6,6 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
 using CalvoTo;
 
 namespace CalvoTo
@@ -65,6 +64,7 @@ namespace CalvoTo
             ACTION_USE_WAGON,
             PROTECTION_WEATHER,
             PROTECTION_MIST,
+            ACTION_PLANT,
         }
 
         private static Dictionary<ActionType, string> s_zdoAccessMap = new Dictionary<ActionType, string>

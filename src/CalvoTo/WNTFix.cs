@@ -2,6 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace CalvoTo {
+    [HarmonyPatch]
     public class WNTFix {
         public static void CheckHeightMap(WearNTear wnt) {
             wnt.m_connectedHeightMap = Heightmap.FindHeightmap(wnt.transform.position);
