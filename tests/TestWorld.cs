@@ -2,6 +2,7 @@
 // the tests run one at a time. Each test builds on its own site, far from the others.
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CalvoTo;
 using UnityEngine;
@@ -80,4 +81,25 @@ public static class TestWorld {
     }
 
     public static string LastMessage() => MessageHud.instance.m_messages.Count > 0 ? MessageHud.instance.m_messages[^1] : "";
+
+    public static float Area(float radius) => (float)Math.PI * radius * radius;
+
+    public static int CountInstances(string prefabName) {
+        return Resources.FindObjectsOfTypeAll(typeof(ZNetView)).Count(v => v.name == prefabName + "(Clone)");
+    }
+
+    /// <summary>
+    /// A node of the setup window, by its path under the canvas.
+    /// </summary>
+    public static T Gui<T>(string path) where T : Component {
+        Transform root = Resources.FindObjectsOfTypeAll(typeof(Transform)).Cast<Transform>()
+            .Single(t => t.gameObject.name == "SkylaGUI(Clone)");
+        return root.Find("AegisRoot/AegisCanvas/" + path).GetComponent<T>();
+    }
+
+    public static ItemDrop.ItemData GiveChime(Player player, Skyla.ChimeType type) {
+        ItemDrop.ItemData item = PerkConfig.s_chimePrefabMap[type].GetComponent<ItemDrop>().m_itemData.Clone();
+        player.GetInventory().AddItem(item);
+        return item;
+    }
 }

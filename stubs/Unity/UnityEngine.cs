@@ -12,7 +12,8 @@ using System.Reflection;
 namespace UnityEngine {
     public class Object {
         internal bool m_destroyed;
-        public string name { get; set; } = "";
+        private string m_name = "";
+        public virtual string name { get => m_name; set => m_name = value; }
 
         public static bool operator ==(Object a, Object b) {
             bool aNull = a is null || a.m_destroyed;
@@ -179,7 +180,7 @@ namespace UnityEngine {
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
-        public new string name { get => m_gameObject.name; set => m_gameObject.name = value; }
+        public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
