@@ -294,9 +294,9 @@ namespace CalvoTo {
                         // Only rises in the timer are scaled, so resetting it to zero is not
                         // affected.
                         float corrected = __state + diff * PerkConfig.Industry.c_bakeRateFactor;
-                        // Because this goes back through the patched SetBakeTimer, the correction
-                        // is applied again.
-                        __instance.SetBakeTimer(corrected);
+                        // Set on the ZDO as SetBakeTimer does, so the patch does not scale its own
+                        // correction again.
+                        __instance.m_nview.GetZDO().Set("bakeTimer", corrected);
                     }
                 }
             }

@@ -57,6 +57,7 @@ public class ZNet : MonoBehaviour {
     public bool IsServer() => s_isServer;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
+    public void SetNetTime(double time) => m_netTime = time;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public List<ZNetPeer> GetPeers() => m_peers.ToList();
 
