@@ -76,10 +76,7 @@ public class RegistryTests {
 
     [Fact]
     public void TheMaximumRadiusIsBoundByAreaMaximumOtherOwnersAndNoBuildLocations() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         Assert.Equal(32f, LocalManager.GetMaxRadiusForSkyla(ward), 3);
 
         SkylaConfig.s_totalSkylaAreaLimit.Value = TestWorld.Area(15f) + TestWorld.Area(5f);

@@ -64,6 +64,15 @@ public static class TestWorld {
         return ward.GetComponent<Skyla>();
     }
 
+    /// <summary>
+    /// A new local player and a ward of theirs, on a new site.
+    /// </summary>
+    public static Skyla NewWard(out Player owner, out Vector3 site, string ownerName = "Sigrid") {
+        site = NewSite();
+        owner = NewLocalPlayer(site, ownerName);
+        return PlaceWard(owner, site);
+    }
+
     public static T Spawn<T>(Vector3 position) where T : Component {
         var go = new GameObject(typeof(T).Name);
         go.transform.position = position;

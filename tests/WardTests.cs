@@ -33,10 +33,7 @@ public class WardTests {
 
     [Fact]
     public void PlacingAWardNamesItsCreatorSetsItsRadiusAndRegistersIt() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site, "Astrid");
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site, "Astrid");
         Assert.Equal(15f, ward.GetRadius());
         Assert.Equal("Astrid", ward.GetOwnerName());
         Assert.Contains(ward, Skyla.s_localSkylaList);

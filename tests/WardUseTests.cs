@@ -17,11 +17,8 @@ public class WardUseTests {
 
     [Fact]
     public void OwnerGodAndOthersUseTheWardAsTheHoverTextSays() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site, "Astrid");
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site, "Astrid");
         Player guest = TestWorld.NewPlayer(site, "Ulf");
-        Skyla ward = TestWorld.PlaceWard(owner, site);
         int activations = TestWorld.CountInstances("sfx_skyla_activate"), deactivations = TestWorld.CountInstances("sfx_skyla_deactivate");
 
         Assert.True(ward.Interact(owner, false, false));
@@ -55,14 +52,19 @@ public class WardUseTests {
         Assert.True(WindowOpen);
         TestWorld.Gui<Button>("Aegis/Done_Button_Panel/Done").onClick.Invoke();
         Assert.False(WindowOpen);
+
+        long own = ZRoutedRpc.instance.m_id;
+        ZRoutedRpc.instance.m_id = 4242L;
+        ShiftUse(ward, owner);
+        ZRoutedRpc.instance.m_id = own;
+        Assert.Equal(4242L, ward.GetComponent<ZNetView>().GetZDO().GetOwner());
+        Assert.True(WindowOpen);
+        TestWorld.Gui<Button>("Aegis/Done_Button_Panel/Done").onClick.Invoke();
     }
 
     [Fact]
     public void TheSetupWindowClampsTheRadiusAndSavesWhatIsChosen() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         TestWorld.PlaceWard(TestWorld.NewPlayer(site), site + new Vector3(30f, 0f, 0f)).SetRadius(10f);
         ward.UseItem(owner, TestWorld.GiveChime(owner, Skyla.ChimeType.CHIME_SNOW));
         ward.UseItem(owner, TestWorld.GiveChime(owner, Skyla.ChimeType.CHIME_STORM));
@@ -102,10 +104,7 @@ public class WardUseTests {
 
     [Fact]
     public void AChimeJoinsItsOwnersInactiveWardAndDropsWhenTheWardIsTornDown() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         int blessings = TestWorld.CountInstances("vfx_skyla_applyblessing");
         Assert.True(ward.UseItem(owner, TestWorld.GiveChime(owner, Skyla.ChimeType.CHIME_COMFORT)));
         Assert.True(ward.UseItem(owner, TestWorld.GiveChime(owner, Skyla.ChimeType.CHIME_STORM)));
@@ -122,11 +121,8 @@ public class WardUseTests {
 
     [Fact]
     public void AChimeIsRefusedOnAnothersWardAnActiveWardOrTwice() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         Player guest = TestWorld.NewPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
         ward.UseItem(owner, TestWorld.GiveChime(owner, Skyla.ChimeType.CHIME_COMFORT));
 
         Assert.True(ward.UseItem(guest, TestWorld.GiveChime(guest, Skyla.ChimeType.CHIME_FARMING)));
@@ -157,10 +153,7 @@ public class WardUseTests {
 
     [Fact]
     public void AnActiveWardChargesOverPowerUpTimeAndGlowsWithIt() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         Skyla idle = TestWorld.PlaceWard(owner, site + new Vector3(100f, 0f, 0f));
         SkylaConfig.s_skylaPowerUpTime.Value = 10;
         try {
@@ -188,10 +181,7 @@ public class WardUseTests {
 
     [Fact]
     public void DestroyingAWardUnregistersIt() {
-        TestWorld.Start();
-        Vector3 site = TestWorld.NewSite();
-        Player owner = TestWorld.NewLocalPlayer(site);
-        Skyla ward = TestWorld.PlaceWard(owner, site);
+        Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         ZNetScene.instance.Destroy(ward.gameObject);
         Assert.DoesNotContain(ward, Skyla.s_localSkylaList);
         Assert.Equal(9600f, LocalManager.GetRemainingArea());

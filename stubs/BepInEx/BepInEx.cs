@@ -102,7 +102,6 @@ namespace BepInEx.Bootstrap {
     /// </summary>
     public static class Chainloader {
         public static GameObject ManagerObject { get; private set; }
-        public static Dictionary<string, BaseUnityPlugin> PluginInfos { get; } = new Dictionary<string, BaseUnityPlugin>();
 
         public static void LoadPlugins(Assembly assembly) {
             if (ManagerObject == null) {
@@ -114,7 +113,7 @@ namespace BepInEx.Bootstrap {
                 if (metadata == null)
                     continue;
                 Debug.Log($"[Info   :   BepInEx] Loading [{metadata.Name} {metadata.Version}]");
-                PluginInfos[metadata.GUID] = (BaseUnityPlugin)ManagerObject.AddComponent(type);
+                ManagerObject.AddComponent(type);
             }
         }
     }
@@ -132,10 +131,8 @@ namespace BepInEx.Configuration {
 
     public class ConfigDescription {
         public string Description { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) {
+        public ConfigDescription(string description) {
             Description = description;
-            Tags = tags;
         }
     }
 

@@ -173,11 +173,7 @@ internal class ConfigSync
 internal abstract class CustomSyncedValueBase
 {
     public object? LocalBaseValue;
-    public readonly string Identifier;
-    public readonly Type Type;
-    public readonly int Priority;
     public object BoxedValue = null!;
-    protected readonly ConfigSync configSync;
 
     /// <summary>
     /// Only the server owns the live value.
@@ -186,9 +182,5 @@ internal abstract class CustomSyncedValueBase
 
     protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
     {
-        this.configSync = configSync;
-        Identifier = identifier;
-        Type = type;
-        Priority = priority;
     }
 }

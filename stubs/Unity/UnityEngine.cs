@@ -129,10 +129,6 @@ namespace UnityEngine {
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>() {
-            return Hierarchy(this).SelectMany(go => go.m_components).OfType<T>().ToArray();
-        }
-
         public T GetComponentInParent<T>() {
             for (Transform t = transform; t != null; t = t.parent) {
                 T found = t.gameObject.GetComponent<T>();
@@ -140,13 +136,6 @@ namespace UnityEngine {
                     return found;
             }
             return default;
-        }
-
-        internal static IEnumerable<GameObject> Hierarchy(GameObject root) {
-            yield return root;
-            foreach (Transform child in root.transform.m_children.ToList())
-                foreach (GameObject go in Hierarchy(child.gameObject))
-                    yield return go;
         }
 
         /// <summary>
@@ -198,7 +187,7 @@ namespace UnityEngine {
         }
     }
 
-    public class Transform : Component, IEnumerable {
+    public class Transform : Component {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
         public Vector3 localPosition;
@@ -206,8 +195,6 @@ namespace UnityEngine {
         public Vector3 localScale = Vector3.one;
 
         public Transform parent => m_parent;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public Vector3 position {
             get => m_parent == null ? localPosition : m_parent.position + localPosition;
@@ -234,8 +221,6 @@ namespace UnityEngine {
             }
             return current;
         }
-
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     }
 
     public class Behaviour : Component {
@@ -248,15 +233,9 @@ namespace UnityEngine {
         public void InvokeRepeating(string methodName, float time, float repeatRate) {
             PlayerLoop.s_invokes.Add(new PlayerLoop.Repeating { m_target = this, m_method = methodName, m_next = Time.time + time, m_rate = repeatRate });
         }
-
-        public void CancelInvoke() {
-            PlayerLoop.s_invokes.RemoveAll(i => i.m_target == this);
-        }
     }
 
-    public class ScriptableObject : Object {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
+    public class ScriptableObject : Object { }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -319,7 +298,7 @@ namespace UnityEngine {
         }
 
         private static bool Serialized(FieldInfo f) {
-            return !f.IsStatic && !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
+            return !f.IsStatic && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
                 && !typeof(Delegate).IsAssignableFrom(f.FieldType);
         }
 
@@ -464,7 +443,7 @@ namespace UnityEngine {
         }
     }
 
-    public enum KeyCode { None, LeftShift, E }
+    public enum KeyCode { None, LeftShift }
 
     public static class Input {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
@@ -513,7 +492,6 @@ namespace UnityEngine {
         public int timeSamples;
         public bool isPlaying;
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
 
         private void Update() {
             if (isPlaying)

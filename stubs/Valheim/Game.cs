@@ -45,7 +45,6 @@ public class Localization {
 
     private readonly Dictionary<string, string> m_words = new Dictionary<string, string> {
         { "KEY_Use", "E" },
-        { "piece_guardstone", "Ward" },
         { "piece_workbench", "Workbench" },
         { "msg_removed", "Removed" },
     };
@@ -93,7 +92,6 @@ public class ItemDrop : MonoBehaviour {
     [Serializable]
     public class SharedData {
         public string m_name = "";
-        public int m_maxStackSize = 1;
         public PieceTable m_buildPieces;
     }
 
@@ -117,7 +115,6 @@ public class ItemDrop : MonoBehaviour {
 
 public class Recipe : ScriptableObject {
     public ItemDrop m_item;
-    public int m_amount = 1;
 }
 
 public class ObjectDB : MonoBehaviour {
@@ -162,7 +159,6 @@ public class Inventory {
 }
 
 public class Character : MonoBehaviour {
-    public float m_health = 100f;
     public virtual bool IsPlayer() => false;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0) { }
 }

@@ -75,9 +75,7 @@ public class ZNet : MonoBehaviour {
 public readonly struct ZDOID : IEquatable<ZDOID> {
     public readonly long UserID;
     public readonly uint ID;
-    public static readonly ZDOID None = new ZDOID(0L, 0u);
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => (UserID, ID).GetHashCode();
@@ -110,7 +108,6 @@ public class ZDO {
     public bool IsValid() => ZDOMan.instance.GetZDO(m_uid) == this;
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
     public long GetOwner() => m_owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid) => m_owner = uid;
@@ -235,15 +232,9 @@ public class ZPackage {
 
     public byte[] GetArray() => m_stream.ToArray();
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data);
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 }
