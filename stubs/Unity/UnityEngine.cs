@@ -35,10 +35,6 @@ namespace UnityEngine {
         }
 
         private static T Instantiate<T>(T original, (Vector3, Quaternion)? placement) where T : Object {
-            if (original is ScriptableObject) {
-                var map = new Dictionary<object, object>();
-                return (T)Cloner.CloneObject(original, map);
-            }
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             GameObject clone = Cloner.CloneHierarchy(source, out var objectMap);
             clone.name = source.name + "(Clone)";
@@ -309,20 +305,6 @@ namespace UnityEngine {
                         f.SetValue(to, CloneValue(f.GetValue(from), map));
         }
 
-        internal static object CloneObject(object value, Dictionary<object, object> map) {
-            object copy;
-            try {
-                copy = Activator.CreateInstance(value.GetType(), true);
-            } catch (MissingMethodException) {
-                copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(value.GetType());
-            }
-            map[value] = copy;
-            if (copy is Object unityObject)
-                unityObject.name = ((Object)value).name;
-            CopyFields(value, copy, map);
-            return copy;
-        }
-
         private static object CloneValue(object value, Dictionary<object, object> map) {
             if (value == null || value is string || value.GetType().IsValueType)
                 return value;
@@ -342,7 +324,10 @@ namespace UnityEngine {
                     copy.Add(CloneValue(item, map));
                 return copy;
             }
-            return CloneObject(value, map);
+            object clone = Activator.CreateInstance(value.GetType(), true);
+            map[value] = clone;
+            CopyFields(value, clone, map);
+            return clone;
         }
     }
 

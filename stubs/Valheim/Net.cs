@@ -282,7 +282,6 @@ public class ZNetView : MonoBehaviour {
     private void Awake() {
         string prefabName = gameObject.name.Replace("(Clone)", "");
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefabName.GetStableHashCode());
-        m_zdo.Set("scale", transform.localScale.x);
     }
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
