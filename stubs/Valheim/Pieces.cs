@@ -97,12 +97,8 @@ public class WearNTear : MonoBehaviour {
     public float m_rainTimer;
     [NonSerialized] public Heightmap m_connectedHeightMap;
     [NonSerialized] public bool m_supportCached;
-    [NonSerialized] public ZNetView m_nview;
 
-    private void Awake() {
-        m_nview = GetComponent<ZNetView>();
-        m_rainTimer = Time.time;
-    }
+    private void Awake() => m_rainTimer = Time.time;
 
     private void Start() {
         m_connectedHeightMap = Heightmap.FindHeightmap(transform.position);
