@@ -36,6 +36,9 @@ public static class TestWorld {
         Host.StartWorld(world.ToArray(), 1000L, "Host");
     }
 
+    /// <summary>
+    /// Starts the world, once: the static constructor runs on first use.
+    /// </summary>
     public static void Start() { }
 
     /// <summary>

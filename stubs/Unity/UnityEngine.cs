@@ -76,8 +76,6 @@ namespace UnityEngine {
         /// </summary>
         internal bool m_asset;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) {
             this.name = name;
             var t = new Transform();
@@ -242,7 +240,7 @@ namespace UnityEngine {
     internal static class Messages {
         private static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string name) {
+        private static MethodInfo Find(Type type, string name) {
             if (s_cache.TryGetValue((type, name), out MethodInfo method))
                 return method;
             for (Type t = type; t != null && method == null; t = t.BaseType)

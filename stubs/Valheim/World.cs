@@ -6,6 +6,18 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
+internal static class GameTime {
+    /// <summary>
+    /// Seconds of game time since the time kept under this key, which becomes now.
+    /// </summary>
+    internal static float Elapsed(ZDO zdo, string key) {
+        DateTime now = ZNet.instance.GetTime();
+        double dt = (now - new DateTime(zdo.GetLong(key, now.Ticks))).TotalSeconds;
+        zdo.Set(key, now.Ticks);
+        return (float)dt;
+    }
+}
+
 public class Fireplace : MonoBehaviour {
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3000f;
@@ -23,10 +35,8 @@ public class Fireplace : MonoBehaviour {
         if (!m_nview.IsOwner())
             return;
         ZDO zdo = m_nview.GetZDO();
-        DateTime now = ZNet.instance.GetTime();
-        double dt = (now - new DateTime(zdo.GetLong("lastTime", now.Ticks))).TotalSeconds;
-        zdo.Set("lastTime", now.Ticks);
-        zdo.Set("fuel", Math.Max(0f, zdo.GetFloat("fuel", 0f) - (float)(dt / m_secPerFuel)));
+        float dt = GameTime.Elapsed(zdo, "lastTime");
+        zdo.Set("fuel", Math.Max(0f, zdo.GetFloat("fuel", 0f) - dt / m_secPerFuel));
     }
 }
 
@@ -58,10 +68,7 @@ public class CookingStation : MonoBehaviour {
     public void UpdateCooking() {
         if (!m_nview.IsOwner())
             return;
-        ZDO zdo = m_nview.GetZDO();
-        DateTime now = ZNet.instance.GetTime();
-        float dt = (float)(now - new DateTime(zdo.GetLong("StartTime", now.Ticks))).TotalSeconds;
-        zdo.Set("StartTime", now.Ticks);
+        float dt = GameTime.Elapsed(m_nview.GetZDO(), "StartTime");
         UpdateFuel(dt);
         for (int slot = 0; slot < m_slotCount; slot++) {
             GetSlot(slot, out string itemName, out float cookedTime, out Status status);
