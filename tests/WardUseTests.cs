@@ -100,6 +100,19 @@ public class WardUseTests {
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.True(GameCamera.instance.enabled);
         Assert.True(owner.GetComponent<PlayerController>().enabled);
+
+        // A raised limit: the window shows and keeps a radius above any maximum the slider had.
+        SkylaConfig.s_maxSingleSkylaRadius.Value = 40f;
+        Skyla wide = TestWorld.NewWard(out Player wideOwner, out _);
+        wide.SetRadius(36f);
+        ShiftUse(wide, wideOwner);
+        float shown = slider.value;
+        string label = TestWorld.Gui<Text>("Aegis/Zone/RadiusSegment/RadiusText").text;
+        TestWorld.Gui<Button>("Aegis/Done_Button_Panel/Done").onClick.Invoke();
+        SkylaConfig.s_maxSingleSkylaRadius.Value = 32f;
+        Assert.Equal(36f, shown);
+        Assert.Equal(string.Format("{0:0.0} m", 36f), label);
+        Assert.Equal(36f, wide.GetRadius());
     }
 
     [Fact]

@@ -259,11 +259,10 @@ namespace CalvoTo.GUI
         {
             // Set this first: UpdateText reads s_activeWard.
             s_activeWard = ward;
-            s_radiusSlider.SetValueWithoutNotify(ward.GetRadius());
-            s_titleText.text = string.Format("{0} Configuration", "Skýla");
-
             // The limit is reread on every open so config reloads apply.
             s_radiusSlider.maxValue = SkylaConfig.MaxSkylaRadius();
+            s_radiusSlider.SetValueWithoutNotify(ward.GetRadius());
+            s_titleText.text = string.Format("{0} Configuration", "Skýla");
 
             // Toggles show "protected", which is the inverse of public access. The weather toggle
             // is the exception and maps directly.
