@@ -34,6 +34,11 @@ public class SettingsTests {
     [Fact]
     public void TheServerReloadsItsChangedConfigFile() {
         TestWorld.Start();
+        // The world runs a moment, so no earlier file event waits in its queue; then nothing but
+        // the plug-in holds its file watcher.
+        TestWorld.WaitFor(() => false, 0.3);
+        System.GC.Collect();
+        System.GC.WaitForPendingFinalizers();
         WriteWardMaxRadius(20f);
         Assert.True(TestWorld.WaitFor(() => SkylaConfig.MaxSkylaRadius() == 20f));
         SkylaConfig.s_maxSingleSkylaRadius.Value = 32f;

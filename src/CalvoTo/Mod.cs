@@ -17,6 +17,7 @@ namespace CalvoTo
         private const string ModVer = "0.5.5";
         
         Harmony _harmony;
+        FileSystemWatcher _watcher;
 
         /// <summary>
         /// Clients older than this build fail ServerSync's minimum-version check, because the
@@ -38,7 +39,7 @@ namespace CalvoTo
 
         private void SetupWatcher()
         {
-            FileSystemWatcher watcher = new(Paths.ConfigPath);
+            FileSystemWatcher watcher = _watcher = new(Paths.ConfigPath);
             watcher.Changed += ReadConfigValues;
             watcher.Created += ReadConfigValues;
             watcher.Renamed += ReadConfigValues;
