@@ -155,6 +155,8 @@ public class AccessTests {
         Assert.False(hold.Interact(stranger, false, false));
         Assert.True(helm.Interact(owner, false, false));
         Assert.False(stranger.CheckCanRemovePiece(ship.GetComponent<Piece>()));
+        ward.Interact(owner, false, false);
+        Assert.True(helm.Interact(stranger, false, false));
 
         Container grave = Near<Container>();
         grave.gameObject.AddComponent<TombStone>();

@@ -78,6 +78,9 @@ public class RegistryTests {
     public void TheMaximumRadiusIsBoundByAreaMaximumOtherOwnersAndNoBuildLocations() {
         Skyla ward = TestWorld.NewWard(out Player owner, out Vector3 site);
         Assert.Equal(32f, LocalManager.GetMaxRadiusForSkyla(ward), 3);
+        Skyla distant = TestWorld.PlaceWard(owner, TestWorld.NewSite());
+        ZDOMan.instance.DestroyZDO(distant.GetComponent<ZNetView>().GetZDO());
+        Assert.Equal(32f, LocalManager.GetMaxRadiusForSkyla(ward), 3);
 
         SkylaConfig.s_totalSkylaAreaLimit.Value = TestWorld.Area(15f) + TestWorld.Area(5f);
         owner.OnRespawn();

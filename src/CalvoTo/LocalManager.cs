@@ -30,7 +30,7 @@ namespace CalvoTo {
             Debug.Log($"Dumping out local Skyla info:");
             float usedArea = 0.0f;
             foreach (var wardZDOID in s_localPlayerSkylaSet) {
-                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID).GetFloat("SkylaRadius", 0.0f);
+                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat("SkylaRadius", 0.0f) ?? 0.0f;
                 Debug.Log($"ZDOID {wardZDOID}, Radius: {wardRadius}");
                 usedArea += (float)Math.PI * wardRadius * wardRadius;
             }
@@ -72,12 +72,12 @@ namespace CalvoTo {
 
         /// <summary>
         /// Sums pi*r*r over the player's wards; two wards of radius 10 use about 628.3. A ward
-        /// missing the radius key counts as zero.
+        /// missing the radius key, or whose ZDO this client doesn't hold yet, counts as zero.
         /// </summary>
         private static float GetUsedArea() {
             float usedArea = 0.0f;
             foreach(var wardZDOID in s_localPlayerSkylaSet) {
-                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID).GetFloat("SkylaRadius", 0.0f);
+                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat("SkylaRadius", 0.0f) ?? 0.0f;
                 usedArea += (float)Math.PI * wardRadius * wardRadius;
             }
             return usedArea;

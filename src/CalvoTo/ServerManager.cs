@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using BepInEx;
@@ -67,7 +68,7 @@ namespace CalvoTo
                             // A bad number or a duplicate ID (Add throws) drops only that line.
                             try {
                                 string steamID = parts[0];
-                                float area = float.Parse(parts[1]);
+                                float area = float.Parse(parts[1], CultureInfo.InvariantCulture);
                                 tempPlayerMaxTotalArea.Add(steamID, Math.Max(0,area));
                             } catch {
                                 // Eh, garbage in, garbage out.

@@ -443,7 +443,7 @@ namespace CalvoTo
                 return true;
             foreach (Skyla skyla in s_localSkylaList)
             {
-                if (skyla.IsInside(vehiclePiece.transform.position, 0f, 1f) && !skyla.CheckPublicAccess(action)
+                if (skyla.IsActive() && skyla.IsInside(vehiclePiece.transform.position, 0f, 1f) && !skyla.CheckPublicAccess(action)
                     && skyla.IsPermitted(creator) && !skyla.IsPermitted(user.GetPlayerID()))
                 {
                     user.Message(MessageHud.MessageType.Center, "You are prevented by a Skýla");
@@ -699,7 +699,7 @@ namespace CalvoTo
                 }
                 else
                 {
-                    AddPermitted(playerID, Player.GetPlayer(playerID).GetPlayerName());
+                    AddPermitted(playerID, Player.GetPlayer(playerID)?.GetPlayerName() ?? "");
                 }
                 Broadcast();
             }

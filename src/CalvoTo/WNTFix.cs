@@ -5,6 +5,8 @@ namespace CalvoTo {
     [HarmonyPatch]
     public class WNTFix {
         public static void CheckHeightMap(WearNTear wnt) {
+            if (wnt.m_connectedHeightMap != null)
+                wnt.m_connectedHeightMap.m_clearConnectedWearNTearCache -= wnt.ClearCachedSupport;
             wnt.m_connectedHeightMap = Heightmap.FindHeightmap(wnt.transform.position);
             if (wnt.m_connectedHeightMap != null)
                 wnt.m_connectedHeightMap.m_clearConnectedWearNTearCache += wnt.ClearCachedSupport;

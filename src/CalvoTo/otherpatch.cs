@@ -9,7 +9,7 @@ namespace CalvoTo {
             /// <summary>
             /// Only users that Skyla grants ACTION_USE_ITEMSTAND may place items here.
             /// </summary>
-            public static bool Prefix(ItemStand __instance, Switch caller, Humanoid user, ItemDrop.ItemData item) {
+            public static bool Prefix(ArmorStand __instance, Switch caller, Humanoid user, ItemDrop.ItemData item) {
                 if (__instance == null)
                     return false;
 

@@ -199,7 +199,7 @@ namespace CalvoTo.GUI
             float newArea = Mathf.PI * newRadius * newRadius;
             float newRemainingFreeSpace = remainingFreeSpace + currentArea - newArea;
             // The format groups thousands, so 1234.5 shows as "1,234.5".
-            s_limitText.text = string.Format("{0:0,0.0} m²", newRemainingFreeSpace);
+            s_limitText.text = string.Format("{0:#,0.0} m²", newRemainingFreeSpace);
         }
 
         /// <summary>
