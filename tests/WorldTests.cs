@@ -104,7 +104,7 @@ public class WorldTests {
         Assert.True(outside.m_health < 100f);
 
         Assert.Same(heightmap.GetComponent<Heightmap>(), inside.m_connectedHeightMap);
-        Assert.Single(heightmap.GetComponent<Heightmap>().m_clearConnectedWearNTearCache.GetInvocationList(), d => d.Target == inside);
+        Assert.Single(heightmap.GetComponent<Heightmap>().m_clearConnectedWearNTearCache.GetInvocationList(), d => ReferenceEquals(d.Target, inside));
         Assert.True(inside.m_supportCached);
         heightmap.GetComponent<Heightmap>().Poke(false);
         Assert.False(inside.m_supportCached);
