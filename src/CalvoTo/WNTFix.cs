@@ -22,7 +22,7 @@ namespace CalvoTo {
         }
 
         [HarmonyPatch(typeof(WearNTear), "Start")]
-        public class WNT_Patch {
+        public class WearNTear_Start_Patch {
             /// <summary>
             /// Returning false skips the original Start, and only the heightmap link is set up.
             /// </summary>

@@ -20,7 +20,7 @@ namespace CalvoTo {
 
     class CookingStationPatch {
         [HarmonyPatch(typeof(CookingStation), "UpdateFuel")]
-        public static class CookngStation_UpdateFuel_Patch {
+        public static class CookingStation_UpdateFuel_Patch {
             public static bool Prefix(CookingStation __instance, ref float dt) {
                 if (Skyla.ChimeApplies(__instance.gameObject.transform.position, Skyla.ChimeType.CHIME_COOKING)) {
                     // Scaling dt by 0.5 halves the fuel used on each update.
@@ -220,7 +220,7 @@ namespace CalvoTo {
         }
     }
 
-    class TeleporWorld {
+    class TeleportWorldPatch {
         [HarmonyPatch(typeof(TeleportWorld), "Interact")]
         public static class TeleportWorld_Interact_Patch {
             public static bool Prefix(TeleportWorld __instance, Humanoid human, bool hold, bool alt) {

@@ -6,7 +6,7 @@ namespace CalvoTo {
 
     class SE_Rested_Patch {
         [HarmonyPatch(typeof(SE_Rested), "CalculateComfortLevel", new Type[] { typeof(bool), typeof(Vector3) })]
-        public static class FE_Resteed_CalculateComfortLevel_Patch {
+        public static class SE_Rested_CalculateComfortLevel_Patch {
             public static void Postfix(bool inShelter, Vector3 position, ref int __result) {
                 // The boost is added on top of the comfort level the game has already worked out.
                 if (Skyla.ChimeApplies(position, Skyla.ChimeType.CHIME_COMFORT))

@@ -11,7 +11,7 @@ namespace CalvoTo.GUI
     /// </summary>
     public class SkylaGUI
     {
-        private const string s_GUIprefabName = "SkylaGUI";
+        private const string c_GUIprefabName = "SkylaGUI";
         private static GameObject s_wardGUI = null;
         private static string s_titleTextName = "AegisRoot/AegisCanvas/Aegis/Title";
         private static Text s_titleText;
@@ -87,7 +87,7 @@ namespace CalvoTo.GUI
             {
                 prefab.SetActive(false);
 
-                if (prefab.name == s_GUIprefabName)
+                if (prefab.name == c_GUIprefabName)
                 {
                     s_wardGUI = Object.Instantiate(prefab);
                     break;
