@@ -110,7 +110,7 @@ namespace CalvoTo {
             public static bool Prefix(ShipControlls __instance, Humanoid character, bool repeat, bool alt) {
                 if (__instance == null) return false;
                 // The creator of the ship may always steer, regardless of wards.
-                return IsCreator(__instance.m_ship, character as Player) || Skyla.CanUseShip(__instance.m_ship, character);;
+                return IsCreator(__instance.m_ship, character as Player) || Skyla.CanUseShip(__instance.m_ship, character);
             }
         }
     }

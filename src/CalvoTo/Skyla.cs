@@ -88,10 +88,10 @@ namespace CalvoTo
         {
             public static void Postfix(Piece __instance, long uid)
             {
-                if ((UnityEngine.Object)__instance.m_nview != (UnityEngine.Object)null && __instance.m_nview.IsValid() && __instance.m_nview.IsOwner())
+                if (__instance.m_nview != null && __instance.m_nview.IsValid() && __instance.m_nview.IsOwner())
                 {
-                    Skyla component = ((UnityEngine.Component)__instance).gameObject.GetComponent<Skyla>();
-                    if ((UnityEngine.Object)component != (UnityEngine.Object)null)
+                    Skyla component = __instance.gameObject.GetComponent<Skyla>();
+                    if (component != null)
                         component.OnPlaced(uid);
                 }
             }
@@ -212,8 +212,8 @@ namespace CalvoTo
             this.m_piece = this.GetComponent<Piece>();
             this.m_lightSource = this.GetComponent<UnityEngine.Light>();
             this.m_circleProjector = base.GetComponentInChildren<CircleProjector>();
-            if ((UnityEngine.Object)this.m_circleProjector != (UnityEngine.Object)null)
-                ((UnityEngine.Component)this.m_circleProjector).gameObject.SetActive(false);
+            if (this.m_circleProjector != null)
+                this.m_circleProjector.gameObject.SetActive(false);
             this.m_nview = this.GetComponent<ZNetView>();
             bool validZdo = this.m_nview.IsValid() && this.m_nview.GetZDO() != null;
             if(validZdo)
@@ -223,7 +223,7 @@ namespace CalvoTo
                 if (m_nview.GetZDO().GetString("CreatorName", "").Length == 0)
                 {
                     Player player = Player.GetPlayer(m_piece.GetCreator());
-                    if ((UnityEngine.Object)player != (UnityEngine.Object)null)
+                    if (player != null)
                         m_nview.GetZDO().Set("CreatorName", player.GetPlayerName());
                 }
                 m_nview.Register<long>("ToggleEnabled", RPC_ToggleEnabled);
@@ -248,7 +248,7 @@ namespace CalvoTo
                 if (!HasChime(t))
                     continue;
                 GameObject prefab = PerkConfig.s_chimePrefabMap[t];
-                if ((UnityEngine.Object)prefab != (UnityEngine.Object)null)
+                if (prefab != null)
                     UnityEngine.Object.Instantiate<GameObject>(prefab, this.transform.position + Vector3.up, Quaternion.identity);
             }
         }
@@ -261,8 +261,8 @@ namespace CalvoTo
                 float dt = (float)Math.Max(0.0, Math.Min(5.0, t1));
                 if (this.IsActive())
                 {
-                    float skylaPower = Math.Min(1f, GetSkylaPower() + dt / ((float)SkylaConfig.PowerUpTimeSecs()));
-                    if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && IsOwner(Player.m_localPlayer.GetPlayerID()) && Player.m_localPlayer.InGodMode())
+                    float skylaPower = Math.Min(1f, GetSkylaPower() + dt / SkylaConfig.PowerUpTimeSecs());
+                    if (Player.m_localPlayer != null && IsOwner(Player.m_localPlayer.GetPlayerID()) && Player.m_localPlayer.InGodMode())
                         skylaPower = 1f;
                     this.m_nview.GetZDO().Set("SkylaPower", skylaPower);
                 }
@@ -277,10 +277,10 @@ namespace CalvoTo
 
         private void UpdateVFX()
         {
-            if ((UnityEngine.Object)this.m_model == (UnityEngine.Object)null)
+            if (this.m_model == null)
             {
                 this.m_model = this.GetComponentInChildren<MeshRenderer>();
-                if ((UnityEngine.Object)this.m_model == (UnityEngine.Object)null)
+                if (this.m_model == null)
                     return;
             }
             Color emissiveColor = UnityEngine.Color.white * c_fullRuneIntensity;
@@ -293,7 +293,7 @@ namespace CalvoTo
                     : 1f)
                 : 0f;
             this.m_model.material.SetColor("_EmissionColor", UnityEngine.Color.Lerp(UnityEngine.Color.black, emissiveColor, emitFactor));
-            if ((UnityEngine.Object)this.m_lightSource != (UnityEngine.Object)null)
+            if (this.m_lightSource != null)
                 this.m_lightSource.intensity = c_fullLightIntensity * emitFactor;
         }
 
@@ -315,7 +315,7 @@ namespace CalvoTo
         void OnPlaced(long playerID)
         {
             Player player = Player.GetPlayer(playerID);
-            if ((UnityEngine.Object)player != (UnityEngine.Object)null)
+            if (player != null)
                 this.m_nview.GetZDO().Set("CreatorName", player.GetPlayerName());
             SetRadius(Math.Min(LocalManager.GetMaxRadiusForSkyla(this), s_defaultSkylaRadius));
             LocalManager.AddSkyla(this.m_nview.GetZDO());
@@ -324,12 +324,12 @@ namespace CalvoTo
 
         void UpdateMarker()
         {
-            if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && (UnityEngine.Object)m_circleProjector != (UnityEngine.Object)null)
+            if (Player.m_localPlayer != null && m_circleProjector != null)
             {
                 float radius = GetRadius();
-                bool visible = (Player.m_localPlayer.InPlaceMode() && this.m_nview.IsValid() && (double)radius > 0.0);
+                bool visible = (Player.m_localPlayer.InPlaceMode() && this.m_nview.IsValid() && radius > 0f);
                 this.m_circleProjector.m_radius = radius;
-                ((UnityEngine.Component)this.m_circleProjector).gameObject.SetActive(visible);
+                this.m_circleProjector.gameObject.SetActive(visible);
             }
         }
 
@@ -368,20 +368,20 @@ namespace CalvoTo
             if (IsOwner(player.GetPlayerID()))
             {
                 if (UnityEngine.Input.GetKey(UnityEngine.KeyCode.LeftShift))
-                    m_nview.InvokeRPC("RequestSetup", ((h as Player).GetPlayerID()));
+                    m_nview.InvokeRPC("RequestSetup", player.GetPlayerID());
                 else
-                    m_nview.InvokeRPC("ToggleEnabled", (h as Player).GetPlayerID());
+                    m_nview.InvokeRPC("ToggleEnabled", player.GetPlayerID());
                 return true;
             }
             if (player.m_godMode)
             {
-                m_nview.InvokeRPC("ToggleEnabled", ((h as Player).GetPlayerID()));
+                m_nview.InvokeRPC("ToggleEnabled", player.GetPlayerID());
                 return true;
             }
 
             if (!IsActive())
             {
-                m_nview.InvokeRPC("TogglePermitted", ((h as Player).GetPlayerID()));
+                m_nview.InvokeRPC("TogglePermitted", player.GetPlayerID());
                 return true;
             }
             return false;
@@ -595,9 +595,9 @@ namespace CalvoTo
             if (c == null || !c.IsPlayer())
                 return false;
             Player player = c as Player;
-            if ((UnityEngine.Object)player != (UnityEngine.Object)null)
+            if (player != null)
             {
-                bool isPermitted = player.m_godMode || IsOwner(player.GetPlayerID()) || (OnPermittedList(player) && action != ActionType.ACTION_REMOVE_SKYLA); ;
+                bool isPermitted = player.m_godMode || IsOwner(player.GetPlayerID()) || (OnPermittedList(player) && action != ActionType.ACTION_REMOVE_SKYLA);
                 if (isPermitted)
                     return true;
                 if (CheckPublicAccess(action))
@@ -727,8 +727,8 @@ namespace CalvoTo
                 int num = this.m_nview.GetZDO().GetInt("permitted", 0);
                 for (int i = 0; i < num; ++i)
                 {
-                    long id = this.m_nview.GetZDO().GetLong("pu_id" + (object)i, 0L);
-                    string name = this.m_nview.GetZDO().GetString("pu_name" + (object)i, "");
+                    long id = this.m_nview.GetZDO().GetLong("pu_id" + i, 0L);
+                    string name = this.m_nview.GetZDO().GetString("pu_name" + i, "");
                     if (id != 0L)
                         users.Add(new KeyValuePair<long, string>(id, name));
                 }
@@ -744,8 +744,8 @@ namespace CalvoTo
             for (int index = 0; index < users.Count; ++index)
             {
                 KeyValuePair<long, string> user = users[index];
-                this.m_nview.GetZDO().Set("pu_id" + (object)index, user.Key);
-                this.m_nview.GetZDO().Set("pu_name" + (object)index, user.Value);
+                this.m_nview.GetZDO().Set("pu_id" + index, user.Key);
+                this.m_nview.GetZDO().Set("pu_name" + index, user.Value);
             }
         }
 
@@ -821,25 +821,25 @@ namespace CalvoTo
         public static void AddToHammer(GameObject prefab)
         {
             Piece piece = prefab.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+            if (piece == null)
                 return;
-            PieceTable pieceTable = (PieceTable)null;
+            PieceTable pieceTable = null;
             foreach (PieceTable uniqueEntity in Resources.FindObjectsOfTypeAll(typeof(PieceTable)))
             {
-                if (((UnityEngine.Object)((Component)uniqueEntity).gameObject).name.Contains("_HammerPieceTable"))
+                if (uniqueEntity.gameObject.name.Contains("_HammerPieceTable"))
                 {
                     pieceTable = uniqueEntity;
                     break;
                 }
             }
             piece.m_name = "Runic Skýla";
-            if ((UnityEngine.Object)pieceTable != (UnityEngine.Object)null)
+            if (pieceTable != null)
             {
                 if (!pieceTable.m_pieces.Contains(prefab))
                     pieceTable.m_pieces.Add(prefab);
                 pieceTable.m_pieces.Remove(ZNetScene.instance.GetPrefab("guard_stone").gameObject);
             }
-            ((Behaviour)ZNetScene.instance.GetPrefab("guard_stone").GetComponent<Piece>()).enabled = false;
+            ZNetScene.instance.GetPrefab("guard_stone").GetComponent<Piece>().enabled = false;
         }
 
     }

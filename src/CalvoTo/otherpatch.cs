@@ -170,7 +170,7 @@ namespace CalvoTo {
                 float scale = UnityEngine.Random.Range(__instance.m_minScale, __instance.m_maxScale);
                 component.SetLocalScale(new Vector3(scale, scale, scale));
                 TreeBase treeBase = grown.GetComponent<TreeBase>();
-                if ((bool)(UnityEngine.Object)treeBase)
+                if (treeBase)
                     treeBase.Grow();
                 // The plant's network object is destroyed before the grow effect plays at the same
                 // spot.
