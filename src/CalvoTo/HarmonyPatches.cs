@@ -150,13 +150,12 @@ namespace CalvoTo {
                 if(__instance.m_nview.IsOwner()) { // If we're server or current SC:
                     // Calculate what fuel _should_ remain given our found power level
                     var realFuel = __instance.m_nview.GetZDO().GetFloat("fuel",0.0f);
-                    var modifiedFuel = Skyla.FindMaxSkylaPower(__instance.transform.position);
-                    var initialFuel = __state;
-                    var deltaFuel = initialFuel - realFuel;
+                    var skylaPower = Skyla.FindMaxSkylaPower(__instance.transform.position);
+                    var deltaFuel = __state - realFuel;
                     // Burn is scaled by ward power: power 1 refills to max, power 0 refills the
                     // full burn (fuel unchanged). Example: fuel 5 down to 4.9 at power 0.5 gives
                     // 4.95, capped at max fuel.
-                    float newFuel = modifiedFuel > 0.99f ? __instance.m_maxFuel : Math.Min(__instance.m_maxFuel, realFuel + deltaFuel * (modifiedFuel));
+                    float newFuel = skylaPower > 0.99f ? __instance.m_maxFuel : Math.Min(__instance.m_maxFuel, realFuel + deltaFuel * skylaPower);
                     
                     // Force-update the serverside fuel to whatever it _should_ be.
                     __instance.m_nview.GetZDO().Set("fuel", newFuel);
@@ -272,12 +271,12 @@ namespace CalvoTo {
                 if (__instance == null || hit == null) return false;
                 if (! hit.GetAttacker() || ! hit.GetAttacker().IsPlayer()) {
                     // Mobs and environment damage reduced.
-                    var mnt = __instance.gameObject.GetComponent<Skyla>();
+                    var skyla = __instance.gameObject.GetComponent<Skyla>();
                     // A ward's own structure uses its own power; other structures use the
                     // strongest ward covering them.
                     float mypower = 0.0f;
-                    if (mnt != null) {
-                        mypower = mnt.GetSkylaPower();
+                    if (skyla != null) {
+                        mypower = skyla.GetSkylaPower();
                     } else {
                         mypower = Skyla.FindMaxSkylaPower(__instance.transform.position);
                     }

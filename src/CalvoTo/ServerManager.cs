@@ -121,9 +121,6 @@ namespace CalvoTo
 
         // Provide Skyla info for the peer
         private static void RPC_RequestInfo(long sender, long playerID) {
-            if(s_playerSkylaMap.ContainsKey(playerID)) {
-                int wardCount = s_playerSkylaMap[playerID].Count;
-            }
             Initialize();
             LoadSpecialPlayerList();
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ReceiveServerSkylaData", GetMaxAreaForPlayer(GetSteamIDForPeer(sender)), EncodeWards(playerID));

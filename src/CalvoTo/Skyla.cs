@@ -90,9 +90,9 @@ namespace CalvoTo
             {
                 if (__instance.m_nview != null && __instance.m_nview.IsValid() && __instance.m_nview.IsOwner())
                 {
-                    Skyla component = __instance.gameObject.GetComponent<Skyla>();
-                    if (component != null)
-                        component.OnPlaced(uid);
+                    Skyla skyla = __instance.gameObject.GetComponent<Skyla>();
+                    if (skyla != null)
+                        skyla.OnPlaced(uid);
                 }
             }
         }
@@ -257,8 +257,7 @@ namespace CalvoTo
         {
             if (this.m_nview.IsValid() && this.m_nview.IsOwner())
             {
-                double t1 = GetDeltaTime();
-                float dt = (float)Math.Max(0.0, Math.Min(5.0, t1));
+                float dt = (float)Math.Max(0.0, Math.Min(5.0, GetDeltaTime()));
                 if (this.IsActive())
                 {
                     float skylaPower = Math.Min(1f, GetSkylaPower() + dt / SkylaConfig.PowerUpTimeSecs());
@@ -417,13 +416,13 @@ namespace CalvoTo
 
         public static float FindMaxSkylaPower(Vector3 point)
         {
-            float val1 = 0f;
+            float maxPower = 0f;
             foreach (Skyla skyla in s_localSkylaList)
             {
                 if (skyla.IsActive() && skyla.IsInside(point, 0f, 1f))
-                    val1 = Math.Max(val1, skyla.GetSkylaPower());
+                    maxPower = Math.Max(maxPower, skyla.GetSkylaPower());
             }
-            return val1;
+            return maxPower;
         }
 
         public static bool CanUseWagon(Vagon v, Character user)
@@ -824,11 +823,11 @@ namespace CalvoTo
             if (piece == null)
                 return;
             PieceTable pieceTable = null;
-            foreach (PieceTable uniqueEntity in Resources.FindObjectsOfTypeAll(typeof(PieceTable)))
+            foreach (PieceTable table in Resources.FindObjectsOfTypeAll(typeof(PieceTable)))
             {
-                if (uniqueEntity.gameObject.name.Contains("_HammerPieceTable"))
+                if (table.gameObject.name.Contains("_HammerPieceTable"))
                 {
-                    pieceTable = uniqueEntity;
+                    pieceTable = table;
                     break;
                 }
             }
