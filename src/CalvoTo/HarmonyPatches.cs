@@ -242,9 +242,9 @@ namespace CalvoTo {
             public static bool Prefix(Pickable __instance, Humanoid character, bool repeat, bool alt) {
                 if (__instance == null) return false;
                 // Modify the harvest count according to the serverside data
-                __instance.m_amount = __instance.m_nview.GetZDO().GetInt("HarvestAmountOverride",__instance.m_amount);
+                __instance.m_amount = __instance.m_nview.GetZDO().GetInt(Skyla.c_zdoHarvestOverride,__instance.m_amount);
                 // Only pickables flagged as protected go through the ward check.
-                if(__instance.m_nview.GetZDO().GetBool("ProtectedPickable", false)) {
+                if(__instance.m_nview.GetZDO().GetBool(Skyla.c_zdoProtectedPickable, false)) {
                     return Skyla.CheckAccess(character, __instance.transform.position, Skyla.ActionType.ACTION_PICKABLE);
                 } else {
                     return true; // Just let the harvest proceed
@@ -257,7 +257,7 @@ namespace CalvoTo {
     public static class PickableItem_Interact_Patch {
         public static bool Prefix(PickableItem __instance, Humanoid character, bool repeat, bool alt) {
             if (__instance == null) return false;
-            if(__instance.m_nview.GetZDO().GetBool("ProtectedPickable", false)) {
+            if(__instance.m_nview.GetZDO().GetBool(Skyla.c_zdoProtectedPickable, false)) {
                 return Skyla.CheckAccess(character, __instance.transform.position, Skyla.ActionType.ACTION_PICKABLE);
             }
             return true; // Just let the harvest proceed

@@ -30,7 +30,7 @@ namespace CalvoTo {
             Debug.Log($"Dumping out local Skyla info:");
             float usedArea = 0.0f;
             foreach (var wardZDOID in s_localPlayerSkylaSet) {
-                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat("SkylaRadius", 0.0f) ?? 0.0f;
+                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat(Skyla.c_zdoSkylaRadius, 0.0f) ?? 0.0f;
                 Debug.Log($"ZDOID {wardZDOID}, Radius: {wardRadius}");
                 usedArea += (float)Math.PI * wardRadius * wardRadius;
             }
@@ -77,7 +77,7 @@ namespace CalvoTo {
         private static float GetUsedArea() {
             float usedArea = 0.0f;
             foreach(var wardZDOID in s_localPlayerSkylaSet) {
-                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat("SkylaRadius", 0.0f) ?? 0.0f;
+                float wardRadius = ZDOMan.instance.GetZDO(wardZDOID)?.GetFloat(Skyla.c_zdoSkylaRadius, 0.0f) ?? 0.0f;
                 usedArea += (float)Math.PI * wardRadius * wardRadius;
             }
             return usedArea;
@@ -136,13 +136,13 @@ namespace CalvoTo {
         /// Only wards created by the local player join the local set.
         /// </summary>
         private static void Local_RegisterSkyla(ZDO skylaZDO) {
-            if (Player.m_localPlayer != null && skylaZDO.GetLong("creator", 0L) == Player.m_localPlayer.GetPlayerID()) {
+            if (Player.m_localPlayer != null && skylaZDO.GetLong(Skyla.c_zdoPieceCreator, 0L) == Player.m_localPlayer.GetPlayerID()) {
                 s_localPlayerSkylaSet.Add(skylaZDO.m_uid);
             }
         }
 
         private static void Local_UnregisterSkyla(ZDO skylaZDO) {
-            if (Player.m_localPlayer != null && skylaZDO.GetLong("creator",0L) == Player.m_localPlayer.GetPlayerID()) {
+            if (Player.m_localPlayer != null && skylaZDO.GetLong(Skyla.c_zdoPieceCreator,0L) == Player.m_localPlayer.GetPlayerID()) {
                 s_localPlayerSkylaSet.Remove(skylaZDO.m_uid);
             }
         }

@@ -32,12 +32,12 @@ namespace CalvoTo
                 } while(!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Skyla.s_prefabName, foundWardZDOs, ref wardIndex));
 
                 foreach(var wardZDO in foundWardZDOs) {
-                    long playerID = wardZDO.GetLong("creator", 0L);
+                    long playerID = wardZDO.GetLong(Skyla.c_zdoPieceCreator, 0L);
                     // A NaN radius would make every area sum NaN, so it is reset to 0 before the
                     // ward is registered.
-                    if(float.IsNaN(wardZDO.GetFloat("SkylaRadius", 0.0f))) {
+                    if(float.IsNaN(wardZDO.GetFloat(Skyla.c_zdoSkylaRadius, 0.0f))) {
                         Debug.Log($"Skyla ServerManager :: Fixing NaN Skyla at {wardZDO.GetPosition()}");
-                        wardZDO.Set("SkylaRadius",0.0f);
+                        wardZDO.Set(Skyla.c_zdoSkylaRadius,0.0f);
                     }
                     RegisterSkyla(playerID, wardZDO);
                 }
@@ -156,7 +156,7 @@ namespace CalvoTo
             float usedArea = 0.0f;
             if(s_playerSkylaMap.ContainsKey(playerID)) {
                 foreach(var wardZDO in s_playerSkylaMap[playerID]) {
-                    float wardRadius = wardZDO.GetFloat("SkylaRadius", 0.0f);
+                    float wardRadius = wardZDO.GetFloat(Skyla.c_zdoSkylaRadius, 0.0f);
                     usedArea += (float)Math.PI * wardRadius * wardRadius;
                 }
             }
@@ -182,7 +182,7 @@ namespace CalvoTo
         private static void RPC_RegisterSkyla(long sender, ZDOID ward) {
             var wardZDO = ZDOMan.instance.GetZDO(ward);
             if(wardZDO != null) {
-                RegisterSkyla(wardZDO.GetLong("creator", 0L), wardZDO);
+                RegisterSkyla(wardZDO.GetLong(Skyla.c_zdoPieceCreator, 0L), wardZDO);
             }
         }
 
@@ -197,7 +197,7 @@ namespace CalvoTo
         private static void RPC_UnregisterSkyla(long sender, ZDOID ward) {
             var wardZDO = ZDOMan.instance.GetZDO(ward);
             if(wardZDO != null) {
-                UnregisterSkyla(wardZDO.GetLong("creator", 0L), wardZDO);
+                UnregisterSkyla(wardZDO.GetLong(Skyla.c_zdoPieceCreator, 0L), wardZDO);
             }
         }
     }

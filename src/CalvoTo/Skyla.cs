@@ -176,18 +176,18 @@ namespace CalvoTo
                 return 0f;
             if (!this.IsActive())
                 return 0f;
-            return this.m_nview.GetZDO().GetFloat("SkylaPower", 0f);
+            return this.m_nview.GetZDO().GetFloat(c_zdoSkylaPower, 0f);
         }
 
         public float GetRadius()
         {
-            return this.m_nview.IsValid() ? this.m_nview.GetZDO().GetFloat("SkylaRadius", 0f) : 0.0f;
+            return this.m_nview.IsValid() ? this.m_nview.GetZDO().GetFloat(c_zdoSkylaRadius, 0f) : 0.0f;
         }
 
         public void SetRadius(float radius)
         {
             radius = Math.Min(radius, LocalManager.GetMaxRadiusForSkyla(this));
-            this.m_nview.GetZDO().Set("SkylaRadius", radius);
+            this.m_nview.GetZDO().Set(c_zdoSkylaRadius, radius);
         }
 
         private double GetDeltaTime()
@@ -263,7 +263,7 @@ namespace CalvoTo
                     float skylaPower = Math.Min(1f, GetSkylaPower() + dt / SkylaConfig.PowerUpTimeSecs());
                     if (Player.m_localPlayer != null && IsOwner(Player.m_localPlayer.GetPlayerID()) && Player.m_localPlayer.InGodMode())
                         skylaPower = 1f;
-                    this.m_nview.GetZDO().Set("SkylaPower", skylaPower);
+                    this.m_nview.GetZDO().Set(c_zdoSkylaPower, skylaPower);
                 }
             }
         }
@@ -334,13 +334,13 @@ namespace CalvoTo
 
         public bool IsActive()
         {
-            return this.m_nview.IsValid() && this.m_nview.GetZDO().GetBool("IsActive", false);
+            return this.m_nview.IsValid() && this.m_nview.GetZDO().GetBool(c_zdoIsActive, false);
         }
 
         public void SetActive(bool active)
         {
             if (this.m_nview.IsValid())
-                this.m_nview.GetZDO().Set("IsActive", active);
+                this.m_nview.GetZDO().Set(c_zdoIsActive, active);
         }
 
         public long GetOwner()
@@ -831,7 +831,7 @@ namespace CalvoTo
                     break;
                 }
             }
-            piece.m_name = "Runic Skýla";
+            piece.m_name = c_skylaName;
             if (pieceTable != null)
             {
                 if (!pieceTable.m_pieces.Contains(prefab))

@@ -180,9 +180,9 @@ namespace CalvoTo {
                 if (pickable != null) {
                     // The grown pickable is marked ProtectedPickable, and the pickup handling
                     // reads this ZDO key elsewhere.
-                    component.GetZDO().Set("ProtectedPickable", true);
+                    component.GetZDO().Set(Skyla.c_zdoProtectedPickable, true);
                     if (Skyla.ChimeApplies(__instance.gameObject.transform.position, Skyla.ChimeType.CHIME_FARMING) && UnityEngine.Random.value < PerkConfig.Farming.c_harvestIncreaseProbability) {
-                        component.GetZDO().Set("HarvestAmountOverride", pickable.m_amount + PerkConfig.Farming.c_harvestIncrease);
+                        component.GetZDO().Set(Skyla.c_zdoHarvestOverride, pickable.m_amount + PerkConfig.Farming.c_harvestIncrease);
                     }
                 }
 
@@ -248,7 +248,7 @@ namespace CalvoTo {
                     __instance.m_produceEffects.Create(__instance.gameObject.transform.position, __instance.gameObject.transform.rotation);
                     GameObject product = UnityEngine.Object.Instantiate<GameObject>(itemConversion.m_to.gameObject, __instance.m_outputPoint.position, __instance.m_outputPoint.rotation);
                     product.GetComponent<ItemDrop>().m_itemData.m_stack = stack;
-                    product.GetComponent<ZNetView>().GetZDO().Set("ProtectedItem", true);
+                    product.GetComponent<ZNetView>().GetZDO().Set(Skyla.c_zdoProtectedItemDrop, true);
                 }
 
                 return false;

@@ -262,7 +262,7 @@ namespace CalvoTo.GUI
             // The limit is reread on every open so config reloads apply.
             s_radiusSlider.maxValue = SkylaConfig.MaxSkylaRadius();
             s_radiusSlider.SetValueWithoutNotify(ward.GetRadius());
-            s_titleText.text = string.Format("{0} Configuration", "Skýla");
+            s_titleText.text = string.Format("{0} Configuration", c_skylaShortName);
 
             // Toggles show "protected", which is the inverse of public access. The weather toggle
             // is the exception and maps directly.

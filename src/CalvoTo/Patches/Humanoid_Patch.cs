@@ -24,7 +24,7 @@ namespace CalvoTo.Patches
                 var netView = go.GetComponent<ZNetView>();
                 // Only drops flagged "ProtectedItem" are gated. They share the products toggle's
                 // action.
-                if (netView != null && netView.IsValid() && netView.GetZDO().GetBool("ProtectedItem", false))
+                if (netView != null && netView.IsValid() && netView.GetZDO().GetBool(Skyla.c_zdoProtectedItemDrop, false))
                 {
                     __result = Skyla.CheckAccess(__instance, go.transform.position, Skyla.ActionType.ACTION_PICKUP_FACTORY_OUTPUT);
                     // If access is granted, the original Pickup runs and sets the real result. If
